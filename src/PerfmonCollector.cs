@@ -24,7 +24,7 @@ namespace PerfmonCollector {
 			this.strFilename = strPropFilename;
 			readProperties(strPropFilename);
 
-			string strDir = Path.GetDirectoryName(strPropFilename);
+			string strDir = Path.GetDirectoryName(Path.GetFullPath(strPropFilename));
 			watcher = new FileSystemWatcher(strDir);
 			watcher.Filter = Path.GetFileName(strPropFilename); 
 				
