@@ -71,7 +71,7 @@ namespace PerfmonCollector {
 						}
 					} else if (PerformanceCounterCategory.Exists(strCategory)) {
 						PerformanceCounterCategory cat = new PerformanceCounterCategory(strCategory);
-						getPerformanceCounters(cat, arrayTok[2]);
+						getPerformanceCounters(cat, arrayTok.Length < 3 ? "*" : arrayTok[2]);
 					}
 				}
 			}
@@ -110,7 +110,11 @@ namespace PerfmonCollector {
 					strCounterName = scrubWildcards(strCounterName);
 					Regex regMetric = new Regex(strCounterName, RegexOptions.IgnoreCase);
 					if (regMetric.IsMatch(counter.CounterName)) {
-						listCounters.Add(buildCounterName(counter, null), counter);
+						// As with instances below, the first counter found for a key is kept.
+						String strKey = buildCounterName(counter, null);
+						if (!listCounters.ContainsKey(strKey)) {
+							listCounters.Add(strKey, counter);
+						}
 					}
 				}
 				return;
@@ -156,7 +160,8 @@ namespace PerfmonCollector {
 				watcher.EnableRaisingEvents = true;
 				
 				while (bContinue) {
-					foreach (DictionaryEntry de in listCounters) {
+					// A copy is walked, so that a failing counter can be removed from the table.
+					foreach (DictionaryEntry de in (Hashtable)listCounters.Clone()) {
 						PerformanceCounter counter = (PerformanceCounter)de.Value;
 						try {
 							float fVal = counter.NextValue();
@@ -164,7 +169,7 @@ namespace PerfmonCollector {
                             // the LongCounter output.
                             Console.WriteLine("<metric type=\"LongCounter\" name=\"PerfMon|" + (String)de.Key + "\" value=\"" + (long)fVal + "\" />");    
 						} catch (InvalidOperationException) {
-							listCounters.Remove(de);
+							listCounters.Remove(de.Key);
 						}
 
 					}
@@ -172,8 +177,11 @@ namespace PerfmonCollector {
 				}
 
 				watcher.EnableRaisingEvents = false;
-				// Old counters are dropped before the re-read, because readProperties appends to
-				// listMetrics.
+				// Old counters are disposed and dropped before the re-read, because readProperties
+				// appends to listMetrics.
+				foreach (PerformanceCounter counter in listCounters.Values) {
+					counter.Dispose();
+				}
 				listCounters = new Hashtable();
 				listMetrics = new List<String>();
 				readProperties(strFilename);

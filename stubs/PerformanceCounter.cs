@@ -50,7 +50,7 @@ namespace System.Diagnostics {
 		}
 	}
 
-	public class PerformanceCounter {
+	public class PerformanceCounter : IDisposable {
 		private readonly String strInstance;
 		// Busy, user and total time of the instance at the previous NextValue.
 		private long[] arrayLast;
@@ -64,6 +64,10 @@ namespace System.Diagnostics {
 		public String CategoryName { get; }
 
 		public String CounterName { get; }
+
+		// Nothing is held open between calls.
+		public void Dispose() {
+		}
 
 		// Each "cpu" line of /proc/stat, as busy, user and total time: "cpu" is "_Total", "cpuN" is "N".
 		internal static Dictionary<String, long[]> readCpuTimes() {

@@ -71,7 +71,8 @@ namespace PerfmonCollector.Tests {
 		public void reload() {
 			String strDir = newFolder();
 			String strFile = Path.Combine(strDir, "perf.properties");
-			File.WriteAllText(strFile, "Freq=200\n\\Memory\\*\n");
+			// "\Memory" has no counter part, and it matches the same counters as "\Memory\*".
+			File.WriteAllText(strFile, "Freq=200\n\\Memory\\*\n\\Memory\n");
 			using Process proc = start(strDir, strFile);
 			DateTime dtUntil = DateTime.Now + tsWait;
 			try {
