@@ -156,7 +156,7 @@ namespace PerfmonCollector {
 		public void collectMetrics() {
 			while (true) {
 				// Events are off while the file is being reloaded. A change during the reload
-				// cannot clear the flag, since line 164 would set it back to true anyway.
+				// cannot clear the flag, since the reload sets it back to true anyway.
 				watcher.EnableRaisingEvents = true;
 				
 				while (bContinue) {
