@@ -167,7 +167,7 @@ namespace PerfmonCollector {
 							float fVal = counter.NextValue();
                             // NextValue returns a float, and it is truncated to a whole number for
                             // the LongCounter output.
-                            Console.WriteLine("<metric type=\"LongCounter\" name=\"PerfMon|" + (String)de.Key + "\" value=\"" + (long)fVal + "\" />");    
+                            Console.WriteLine("<metric type=\"LongCounter\" name=\"PerfMon|" + de.Key + "\" value=\"" + (long)fVal + "\" />");    
 						} catch (InvalidOperationException) {
 							listCounters.Remove(de.Key);
 						}
