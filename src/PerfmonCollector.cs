@@ -88,18 +88,18 @@ namespace PerfmonCollector {
 			name = name.Replace("(", "|"); 
 			name = name.Replace(")", ""); 
 			
-			String name2 = counter.CounterName;
-			name2 = name2.Replace(":", "|"); 
-			name2 = name2.Replace("\\", "|"); 
-			name2 = name2.Replace("||", "|"); 
-			name2 = name2.Replace("(", "|"); 
-			name2 = name2.Replace(")", ""); 
-			name2 = name2.Replace("|", " ");
+			String counterName = counter.CounterName;
+			counterName = counterName.Replace(":", "|"); 
+			counterName = counterName.Replace("\\", "|"); 
+			counterName = counterName.Replace("||", "|"); 
+			counterName = counterName.Replace("(", "|"); 
+			counterName = counterName.Replace(")", ""); 
+			counterName = counterName.Replace("|", " ");
 
 			// For example, category "Processor", instance "_Total" and counter "% Processor Time"
 			// give "Processor|_Total:% Processor Time". Pipes inside the counter part become
 			// spaces, so the only colon is the separator.
-			return name + ":" + name2;
+			return name + ":" + counterName;
 		}
 
 		private void getPerformanceCounters(PerformanceCounterCategory category, String strCounterName) {
